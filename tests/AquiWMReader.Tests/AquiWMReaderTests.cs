@@ -50,7 +50,7 @@ namespace AquiWMReader.Tests
             string sData = MakeDevice("<mainopt><UseCard>0</UseCard></mainopt>", "aqui/data", "a.dat", "NODOT");
             File.WriteAllText(sTarget + "a.dat", "alt");
 
-            Assert.Equal(0, Finish(Start(sDevice, sTarget, "DELETE=FALSE")));
+            Assert.Equal(0, Finish(Start(sTarget, "DELETE=FALSE")));
 
             Assert.True(File.Exists(sTarget + "mainopt.xml"));
             Assert.Equal("a.dat", File.ReadAllText(sTarget + "a.dat"));
@@ -63,7 +63,7 @@ namespace AquiWMReader.Tests
         {
             string sData = MakeDevice("<mainopt/>", "aqui/data", "a.dat", "b.dat");
 
-            Assert.Equal(0, Finish(Start(sDevice, sTarget, "DELETE=true")));
+            Assert.Equal(0, Finish(Start(sTarget, "DELETE=true")));
 
             Assert.True(File.Exists(sTarget + "a.dat") && File.Exists(sTarget + "b.dat"));
             Assert.Empty(Directory.GetFiles(sData));
@@ -73,18 +73,18 @@ namespace AquiWMReader.Tests
         public void StorageCardIsReadWhenUseCardIsSet()
         {
             MakeDevice("<mainopt><UseCard>1</UseCard></mainopt>", "Speicherkarte/aqui/data", "karte.dat");
-            Assert.Equal(0, Finish(Start(sDevice, sTarget, "DELETE=FALSE")));
+            Assert.Equal(0, Finish(Start(sTarget, "DELETE=FALSE")));
             Assert.True(File.Exists(sTarget + "karte.dat"));
 
             MakeDevice("<mainopt><UseCard>1</UseCard><Card>SD</Card></mainopt>", "SD/aqui/data", "sd.dat");
-            Assert.Equal(0, Finish(Start(sDevice, sTarget, "DELETE=FALSE")));
+            Assert.Equal(0, Finish(Start(sTarget, "DELETE=FALSE")));
             Assert.True(File.Exists(sTarget + "sd.dat"));
         }
 
         [Fact]
         public void WrongArgumentCountShowsUsage()
         {
-            Process p = Start(sDevice, sTarget);
+            Process p = Start(sTarget);
             // erst die Parameterliste (ohne Titel), dann die Hilfe
             Answer("OK");
             Answer("FEHLER");
@@ -95,7 +95,7 @@ namespace AquiWMReader.Tests
         public void CancelStopsTheCopy()
         {
             MakeDevice("<mainopt/>", "aqui/data", Names(200));
-            Process p = Start(sDevice, sTarget, "DELETE=FALSE");
+            Process p = Start(sTarget, "DELETE=FALSE");
             WaitFor(() => Directory.GetFiles(sTarget).Length > 1);
 
             Xdotool("mousemove", "--window", Window("Abbruch"), "10", "10", "click", "1");
@@ -107,7 +107,7 @@ namespace AquiWMReader.Tests
         [Fact]
         public void WaitsForTheDevice()
         {
-            Process p = Start(sDevice, sTarget, "DELETE=FALSE");
+            Process p = Start(sTarget, "DELETE=FALSE");
             // der Titel "Kein Handgerät gefunden" steht in WM_NAME nicht in UTF-8
             Window("Kein Handger.+t gefunden");
             MakeDevice("<mainopt/>", "aqui/data", "a.dat");
@@ -122,17 +122,17 @@ namespace AquiWMReader.Tests
         {
             // leerer Datenordner
             string sData = MakeDevice("<mainopt/>", "aqui/data");
-            Assert.Equal(107, Finish(Start(sDevice, sTarget, "DELETE=FALSE")));
+            Assert.Equal(107, Finish(Start(sTarget, "DELETE=FALSE")));
 
             // Speicherkarte in der Config, aber nicht vorhanden
             MakeDevice("<mainopt><UseCard>1</UseCard></mainopt>", "aqui/data", "a.dat");
-            Process p = Start(sDevice, sTarget, "DELETE=FALSE");
+            Process p = Start(sTarget, "DELETE=FALSE");
             Answer("FEHLER");
             Assert.Equal(106, Finish(p));
 
             // Dateien verschwinden nach dem Lesen der Liste
             MakeDevice("<mainopt/>", "aqui/data", Names(200));
-            p = Start(sDevice, sTarget, "DELETE=FALSE");
+            p = Start(sTarget, "DELETE=FALSE");
             WaitFor(() => Directory.GetFiles(sTarget).Length > 1);
             Directory.Delete(sData, true);
             Answer("FEHLER");
@@ -140,7 +140,7 @@ namespace AquiWMReader.Tests
 
             // keine mainopt.xml auf dem Gerät
             File.Delete(Path.Combine(sDevice, "aqui/config/mainopt.xml"));
-            p = Start(sDevice, sTarget, "DELETE=FALSE");
+            p = Start(sTarget, "DELETE=FALSE");
             Answer("FEHLER");
             Assert.Equal(105, Finish(p));
         }
@@ -168,7 +168,7 @@ namespace AquiWMReader.Tests
             return names;
         }
 
-        private Process Start(string sDevicePath, params string[] args)
+        private Process Start(params string[] args)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono") { UseShellExecute = false };
             psi.ArgumentList.Add(sExe);
@@ -176,7 +176,7 @@ namespace AquiWMReader.Tests
             {
                 psi.ArgumentList.Add(sArg);
             }
-            psi.Environment["RAPI_DEVICE_ROOT"] = sDevicePath;
+            psi.Environment["RAPI_DEVICE_ROOT"] = sDevice;
             started.Add(Process.Start(psi));
             return started[started.Count - 1];
         }
