@@ -276,8 +276,7 @@ namespace AquiWMReader
 
         public void GetConfigFromXml()
         {
-            // Exceptions are not caught here; a malformed file or a non-numeric UseCard propagates
-            // out of Reader.
+            // A malformed file or a non-numeric UseCard ends the run with ERR_READXML.
             XmlTextReader tr = null;
 
             // Standard 
@@ -315,6 +314,11 @@ namespace AquiWMReader
                         }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Fehler beim Lesen von mainopt.xml : "+ex.Message, "FEHLER");
+                System.Environment.Exit(AquiWMDecl.ERR_READXML);
             }
             finally
             {

@@ -138,6 +138,12 @@ namespace AquiWMReader.Tests
             Answer("FEHLER");
             Assert.Equal(108, Finish(p));
 
+            // UseCard leer in mainopt.xml
+            MakeDevice("<mainopt><UseCard></UseCard></mainopt>", "aqui/data", "a.dat");
+            p = Start(sTarget, "DELETE=FALSE");
+            Answer("FEHLER");
+            Assert.Equal(105, Finish(p));
+
             // keine mainopt.xml auf dem Gerät
             File.Delete(Path.Combine(sDevice, "aqui/config/mainopt.xml"));
             p = Start(sTarget, "DELETE=FALSE");
