@@ -197,12 +197,12 @@ namespace AquiWMReader.Tests
             return p.ExitCode;
         }
 
-        // Wartet auf das sichtbare Fenster mit diesem Titel und drückt Return
+        // Wartet auf das sichtbare Fenster mit diesem Titel, gibt ihm den Fokus und drückt Return
         private static void Answer(string sTitle)
         {
-            Window(sTitle);
+            string sId = Window(sTitle);
             Thread.Sleep(300);
-            Xdotool("key", "Return");
+            Xdotool("windowfocus", sId, "key", "Return");
         }
 
         private static string Window(string sTitle)
