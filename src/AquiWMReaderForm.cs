@@ -123,11 +123,11 @@ namespace AquiWMReader
                     {
                         // The card name defaults to "Speicherkarte" and is replaced only when the
                         // config contains a Card element.
-                        sSourcePath = "\\"+sCard+"\\aqui\\data\\";
+                        sSourcePath = "\\"+sCard+AquiWMDecl.sTDSDataPath;
                     }
                     else
                     {
-                        sSourcePath = "\\aqui\\data\\";
+                        sSourcePath = AquiWMDecl.sTDSDataPath;
                     }
 
                     Status = 3;
