@@ -208,8 +208,7 @@ namespace AquiWMReader
                 }
                 else
                 {
-                    int iRes = Disconnect();
-                    System.Environment.Exit(iRes);
+                    System.Environment.Exit(Disconnect());
                 }
             }
             catch (Exception ex)
